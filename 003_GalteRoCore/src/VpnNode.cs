@@ -105,7 +105,7 @@ public static class VpnParser
 
     public static IReadOnlyList<VpnNode> Parse(string text) => Parse(System.Text.Encoding.UTF8.GetBytes(text));
 
-    private static string? DecodeBase64(string compact)
+    internal static string? DecodeBase64(string compact)
     {
         var direct = DecodeBase64Utf8(compact);
         if (direct != null)

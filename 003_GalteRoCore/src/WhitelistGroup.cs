@@ -105,4 +105,24 @@ public static partial class WhitelistGroup
         });
         config["outbounds"] = rebuilt;
     }
+
+    // The links that Attach packed into the bundle; links that no longer parse are dropped.
+    public static IReadOnlyList<VpnNode> Children(string bundle)
+    {
+        List<string>? links;
+        try
+        {
+            var json = VpnParser.DecodeBase64(bundle);
+            links = json == null ? null : JsonSerializer.Deserialize<List<string>>(json);
+        }
+        catch (JsonException)
+        {
+            links = null;
+        }
+        if (links == null)
+        {
+            throw VpnException.InvalidSubscription(Localizer.Translate("неверная группа прямых серверов"));
+        }
+        return links.Select(VpnParser.ParseLink).OfType<VpnNode>().ToList();
+    }
 }
