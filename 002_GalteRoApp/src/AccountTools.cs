@@ -404,7 +404,7 @@ internal static class AccountTools
 public sealed class AiExtrasState
 {
     public readonly Dictionary<string, string> Drafts = [];
-    public readonly Dictionary<string, (int Amount, string Currency, string Plan)> Payments =
+    public readonly Dictionary<string, (int Id, string Status, string Details)> Payments =
         [];
 
     public void Clear()

@@ -612,15 +612,3 @@ public sealed class AiPanel : Grid
         return template;
     }
 }
-
-internal static class UiExt
-{
-    /// <summary>Выполняет действие над объектом и возвращает его.</summary>
-    public static T Also<T>(this T value, Action<T> action)
-    {
-        // The action runs on the same instance that is returned, which lets a dock setting be
-        // applied inline while the element is added.
-        action(value);
-        return value;
-    }
-}

@@ -226,7 +226,7 @@ public sealed class ChatPanel: Grid, IDisposable
         // Within 60 pixels of the bottom counts as at the bottom; only then is the view scrolled
         // to the newest message after the rebuild.
         if(generation!=_generation||_chat is not {} visibleChat||N(visibleChat,"id")!=chatId)return;var atBottom=_messageScroll is null||_messageScroll.VerticalOffset>=_messageScroll.ScrollableHeight-60;_messages.Children.Clear();
-        foreach(var row in rows){var message=row.GetProperty("message");var payload=row.GetProperty("payload");
+        foreach(var row in rows){var message=row.GetProperty("m");var payload=row.GetProperty("plain");
             // A payload that is not an object could not be decrypted on this device, so a
             // placeholder asks for a history restore.
             if(payload.ValueKind!=JsonValueKind.Object){_messages.Children.Add(new TextBlock{Text=L.T("🔒 История для другого устройства. Нажмите «Восстановить историю»."),Margin=new Thickness(6),Foreground=Brushes.Gray});continue;}

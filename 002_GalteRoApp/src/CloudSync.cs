@@ -674,7 +674,7 @@ public sealed class CloudSync
             else if (Directory.Exists(p))
             {
                 var parent = Path.GetDirectoryName(p.TrimEnd('\\'))!;
-                foreach (var f in Directory.EnumerateFiles(p, "*", SearchOption.AllDirectories))
+                foreach (var f in Directory.EnumerateFiles(p, "*", System.IO.SearchOption.AllDirectories))
                 {
                     if (Ignored(Path.GetFileName(f))) continue;
                     // The remote folder keeps the dropped folder's own name, e.g. dropping

@@ -28,7 +28,7 @@ public static class EntryRoute
         {
             // Only the main host without a DNS tunnel is rerouted; any other node, or an active
             // block from Block, returns unchanged.
-            if (DateTime.UtcNow < _blockedUntil || node.Host != "vpn-entry.example" ||
+            if (DateTime.UtcNow < _blockedUntil || node.Host != EntryPick.MainHost ||
                 VpnConfig.ViaDnsTunnel(node))
                 return node;
 
@@ -38,7 +38,7 @@ public static class EntryRoute
             if (ports == null || !EntryPick.Eligible(node, ports))
                 return node;
 
-            var mainTask = BestAsync("vpn-entry.example", node.Port);
+            var mainTask = BestAsync(EntryPick.MainHost, node.Port);
             var secondTask = BestAsync(VpnConfig.EntryHostSecond, node.Port);
             // Both probes run together, so the wait is bounded by the slower host's two attempts,
             // at most about 4 s.
@@ -102,7 +102,7 @@ public static class EntryRoute
             // The first port from the set is probed, or 443 when the list is empty.
             int port = ports.Count > 0 ? ports.First() : 443;
 
-            var mainTask = BestAsync("vpn-entry.example", port);
+            var mainTask = BestAsync(EntryPick.MainHost, port);
             // Without a port list the second entry is not probed at all; -1 marks it as
             // unmeasured.
             var secondTask = ports.Count > 0 ? BestAsync(VpnConfig.EntryHostSecond, port) : Task.FromResult(-1L);
