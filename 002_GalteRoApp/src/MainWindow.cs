@@ -23,6 +23,7 @@ public sealed class MainWindow : Window
     private readonly WrapPanel _tabs = new() { Margin = new Thickness(15, 6, 15, 0) };
     private readonly ContentControl _page = new();
     private readonly Style _buttonStyle = new(typeof(Button));
+    private UIElement? _signIn;
     private string? _syncAccount;
     private int _shown = -1;
     private bool _stopping;
@@ -119,7 +120,8 @@ public sealed class MainWindow : Window
         _tabs.Children.Clear();
         if (_model.Api.Session is not { IsValid: true } session)
         {
-            _page.Content = SignIn();
+            // Built once, so a redraw doesn't wipe what is being typed.
+            _page.Content = _signIn ??= SignIn();
             return;
         }
 
