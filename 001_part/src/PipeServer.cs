@@ -22,8 +22,10 @@ public sealed class PipeServer(PipeAccess access, TunnelRunner runner) : Backgro
                 await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
                 var line = await reader.ReadLineAsync(stoppingToken);
                 await writer.WriteLineAsync(Handle(line));
-                // The answer must reach the client before this end of the pipe is closed.
+                // The answer must reach the client before this end of the pipe is closed; then the
+                // client is disconnected, so the instance is gone before the next one is created.
                 pipe.WaitForPipeDrain();
+                pipe.Disconnect();
             }
             catch (OperationCanceledException)
             {

@@ -70,6 +70,7 @@ public sealed class MainViewModel
         var reply = await Api.RequestJsonAsync("/api/miniapp/vpn/v2/overview");
         try
         {
+            if (reply.Status != 200) throw new JsonException();
             var overview = reply.Body?.Deserialize<VpnOverview>(new JsonSerializerOptions(JsonSerializerDefaults.Web))
                 ?? throw new JsonException();
             ExpiryNotice.Check(overview.Subscriptions);

@@ -247,7 +247,7 @@ public sealed class MainWindow : Window
                 AccountTools.Of(reply);
                 password.Clear();
                 if (reply.Session == null) note.Text = L.T("Сервер не принял запрос. Проверьте данные и повторите.");
-                else _model.Api.Adopt(reply.Session);
+                else { note.Text = ""; _model.Api.Adopt(reply.Session); }
             }
             catch (Exception e)
             {

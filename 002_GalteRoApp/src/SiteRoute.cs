@@ -36,7 +36,7 @@ public static class SiteRoute
     {
         // URLs that already carry a non-default port, and unparsable ones, come back unchanged.
         if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || !u.IsDefaultPort) return url;
-        if (u.Host is not ("my.portal.example" or "chat.portal.example")) return url;   // только свои хосты
+        if (u.Host is not ("chat.messenger.example" or "routing-api.example")) return url;   // только свои хосты
 
         // A cached result younger than five minutes is reused.
         lock (Checked)                                 // кеш: каждый клик меню не заново пинговать
