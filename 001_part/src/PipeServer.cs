@@ -22,10 +22,8 @@ public sealed class PipeServer(PipeAccess access, TunnelRunner runner) : Backgro
                 await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
                 var line = await reader.ReadLineAsync(stoppingToken);
                 await writer.WriteLineAsync(Handle(line));
-                // The answer must reach the client before this end of the pipe is closed; then the
-                // client is disconnected, so the instance is gone before the next one is created.
+                // The answer must reach the client before this end of the pipe is closed.
                 pipe.WaitForPipeDrain();
-                pipe.Disconnect();
             }
             catch (OperationCanceledException)
             {
@@ -35,6 +33,9 @@ public sealed class PipeServer(PipeAccess access, TunnelRunner runner) : Backgro
             {
                 // The client went away mid-request; wait for the next one.
             }
+
+            // The client is disconnected, so the instance is gone before the next one is created.
+            if (pipe.IsConnected) pipe.Disconnect();
         }
     }
 
