@@ -88,7 +88,7 @@ public sealed class AccountPanel : DockPanel
     /// </summary>
     public void Reset()
     {
-        _revision++; _stamp = "";
+        _revision++; _stamp = ""; _busy = false;
         _body.Children.Clear(); _note.Text = "";
         _supportText = _supportEmail = _supportSubject = _supportName = ""; _supportTicket = 0; _supportBefore = 0; _supportReply = "";
     }
@@ -181,8 +181,9 @@ public sealed class AccountPanel : DockPanel
             // Term selection and renewal are offered only for subscriptions not marked shared.
             if (!F(s, "shared"))
             {
-                var terms = new ComboBox { Margin = new Thickness(4), SelectedIndex = 0 };
+                var terms = new ComboBox { Margin = new Thickness(4) };
                 foreach (var days in new[] { 30, 90, 180, 365 }) terms.Items.Add(new ComboBoxItem { Content = days + L.T(" дней"), Tag = days });
+                terms.SelectedIndex = 0;
                 card.Children.Add(terms);
                 // The Tag holds the day count as an int, and the combo box starts at index 0, so a
                 // selection always exists.

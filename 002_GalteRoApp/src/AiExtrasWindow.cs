@@ -30,7 +30,7 @@ public sealed class AiExtrasWindow : Window
         Title = section == "memory" ? L.T("Память Balance AI") : L.T("Запросы и подписка");
         Width = 640; Height = 680; MinWidth = 440; MinHeight = 400; WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(246, 246, 252));
-        Content = new ScrollViewer { Content = _body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        Content = new ScrollViewer { Content = _body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }; Base();
         Closed += (_, _) => _closed = true; Loaded += async (_, _) => await Run(Load);
     }
     /// <summary>

@@ -95,6 +95,7 @@ public sealed class AiPanel : Grid
         _model.SelectionChanged += async (_, _) =>
         {
             if (!_loaded) return;
+            _revision++;
             _chatId = 0;
             ShowEmpty();
             await LoadChatsAsync();

@@ -169,7 +169,8 @@ public sealed class CloudSync
                 AppLog.Write("cloud sync: " + e.Message);
                 Set(L.T("Ошибка синхронизации — повторю позже"));
             }
-            finally { lock (_gate) _running = false; }
+            // A request that came after the last check of _again starts the next pass here.
+            finally { lock (_gate) _running = false; if (_again) Kick(); }
         });
     }
 
@@ -673,7 +674,7 @@ public sealed class CloudSync
                 jobs.Add((p, L.T("С компьютера")));
             else if (Directory.Exists(p))
             {
-                var parent = Path.GetDirectoryName(p.TrimEnd('\\'))!;
+                var parent = Path.GetDirectoryName(p.TrimEnd('\\'))!.TrimEnd('\\');
                 foreach (var f in Directory.EnumerateFiles(p, "*", System.IO.SearchOption.AllDirectories))
                 {
                     if (Ignored(Path.GetFileName(f))) continue;
