@@ -342,9 +342,9 @@ public sealed class AccountPanel : DockPanel
         var url = "/api/miniapp/support/tickets/" + _supportTicket + (_supportBefore > 0 ? "?before=" + _supportBefore : "");
         var j = await Call(url); if (rev != _revision) return;
         var subject = j.TryGetProperty("ticket", out var ticketObj) ? T(ticketObj, "subject") : "";
-        var view2 = Card($"№{_supportTicket} · {subject}"); view2.Children.Add(Button(L.T("Все обращения"), async () => { _supportTicket = 0; _supportBefore = 0; _supportReply = ""; await Load(); }));
-        if (_supportBefore > 0) view2.Children.Add(Button(L.T("Последние сообщения"), async () => { _supportBefore = 0; await Load(); }));
-        var next = N(j, "next_before"); if (next > 0) view2.Children.Add(Button(L.T("Предыдущие сообщения"), async () => { _supportBefore = next; await Load(); }));
+        var thread = Card($"№{_supportTicket} · {subject}"); thread.Children.Add(Button(L.T("Все обращения"), async () => { _supportTicket = 0; _supportBefore = 0; _supportReply = ""; await Load(); }));
+        if (_supportBefore > 0) thread.Children.Add(Button(L.T("Последние сообщения"), async () => { _supportBefore = 0; await Load(); }));
+        var next = N(j, "next_before"); if (next > 0) thread.Children.Add(Button(L.T("Предыдущие сообщения"), async () => { _supportBefore = next; await Load(); }));
         foreach (var m in R(j, "messages")) { var row = Card(T(m, "direction") == "out" ? L.T("Поддержка") : L.T("Вы")); Line(row, T(m, "body")); var files = R(m, "files"); if (files.Length > 0) Line(row, L.T("Вложений: ") + files.Length); }
         var reply = Card(L.T("Ответить")); Input(reply, L.T("Сообщение"), _supportReply, 8000, x => _supportReply = x, true);
         // Blank replies are rejected locally. After sending, the view jumps back to the newest

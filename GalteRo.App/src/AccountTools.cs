@@ -195,7 +195,7 @@ internal static class AccountTools
         resend.Click += async (_, _) =>
             await Show(async token =>
             {
-                Of(
+                EnsureOk(
                     await api.AccountActionAsync(
                         "api/account/verify/resend",
                         new()
@@ -216,7 +216,7 @@ internal static class AccountTools
         forgot.Click += async (_, _) =>
             await Show(async token =>
             {
-                Of(
+                EnsureOk(
                     await api.AccountActionAsync(
                         "api/account/password/forgot",
                         new() { ["email"] = Email() },
@@ -251,7 +251,7 @@ internal static class AccountTools
                     ["code"] = code.Text,
                     ["password"] = next.Password,
                 };
-                Of(
+                EnsureOk(
                     await api.AccountActionAsync(
                         "api/account/password/reset",
                         body,
@@ -326,11 +326,11 @@ internal static class AccountTools
                         },
                         token
                     );
-                    // A non-pending reply is either success (200) or a failure, which Of turns
+                    // A non-pending reply is either success (200) or a failure, which EnsureOk turns
                     // into an AccountFailure carrying the localized server error.
                     if (poll.Status is not (202 or 503))
                     {
-                        Of(poll);
+                        EnsureOk(poll);
                         // Checked again after a successful poll so that a dialog closed or
                         // cancelled during the request never adopts a session.
                         token.ThrowIfCancellationRequested();
@@ -391,7 +391,7 @@ internal static class AccountTools
     /// Every account action except link start treats 200 as the only success; any other status
     /// throws with the mapped error text.
     /// </summary>
-    internal static void Of(ApiClient.AccountReply reply)
+    internal static void EnsureOk(ApiClient.AccountReply reply)
     {
         if (reply.Status != 200)
             throw new AccountFailure(Error(reply.Error));

@@ -244,7 +244,7 @@ public sealed class MainWindow : Window
             try
             {
                 var reply = await _model.Api.AccountActionAsync("api/account/login", new() { ["email"] = email.Text.Trim(), ["password"] = password.Password }, CancellationToken.None);
-                AccountTools.Of(reply);
+                AccountTools.EnsureOk(reply);
                 password.Clear();
                 if (reply.Session == null) note.Text = L.T("Сервер не принял запрос. Проверьте данные и повторите.");
                 else { note.Text = ""; _model.Api.Adopt(reply.Session); }

@@ -71,19 +71,19 @@ public static class ServerPicker
         if (model.Nodes.Count == 0) return;
         var connected = model.IsConnected;
 
-        var sortByPintAndPing = new TextBlock
+        var sortToggle = new TextBlock
         {
             Text = byPing ? L.T("По пингу ⇅") : L.T("По алфавиту ⇅"),
             Foreground = Accent, Cursor = Cursors.Hand, FontSize = 12.5, HorizontalAlignment = HorizontalAlignment.Right,
         };
         // Writes the opposite of the order this build used, then rebuilds the whole panel so the
         // new order is read back from the file.
-        sortByPintAndPing.MouseLeftButtonUp += (_, _) =>
+        sortToggle.MouseLeftButtonUp += (_, _) =>
         {
             AppStorage.WriteText("pick-sort.txt", byPing ? "name" : "ping");
             Fill(host, model, buttonStyle);
         };
-        host.Children.Add(sortByPintAndPing);
+        host.Children.Add(sortToggle);
 
         for (var g = 0; g < Groups.Length; g++)
         {

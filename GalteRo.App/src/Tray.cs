@@ -18,14 +18,14 @@ public static class Tray
     {
         // Repeated Init calls keep the first icon and its callbacks.
         if (Icon != null) return;
-        var r = new Forms.ContextMenuStrip();
+        var menu = new Forms.ContextMenuStrip();
         _toggle = new Forms.ToolStripMenuItem(L.T("Включить VPN"), null, (_, _) => toggle());
-        r.Items.Add(_toggle);
-        r.Items.Add(new Forms.ToolStripMenuItem(L.T("Открыть DraneNia"), null, (_, _) => show()));
+        menu.Items.Add(_toggle);
+        menu.Items.Add(new Forms.ToolStripMenuItem(L.T("Открыть DraneNia"), null, (_, _) => show()));
         Icon = new Forms.NotifyIcon
         {
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? "") ?? SystemIcons.Application,
-            Text = L.T("DraneNia · выключен"), Visible = true, ContextMenuStrip = r,
+            Text = L.T("DraneNia · выключен"), Visible = true, ContextMenuStrip = menu,
         };
         Icon.DoubleClick += (_, _) => show();
     }

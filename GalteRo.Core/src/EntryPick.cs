@@ -104,13 +104,13 @@ public static class EntryPick
         try
         {
             using var document = System.Text.Json.JsonDocument.Parse(json);
-            if (!document.RootElement.TryGetProperty(key, out var object_) ||
-                object_.ValueKind != System.Text.Json.JsonValueKind.Object)
+            if (!document.RootElement.TryGetProperty(key, out var map) ||
+                map.ValueKind != System.Text.Json.JsonValueKind.Object)
             {
                 return exits;
             }
             // The cap counts raw properties, so rejected entries also use up the 128 slots.
-            foreach (var property in object_.EnumerateObject().Take(128))
+            foreach (var property in map.EnumerateObject().Take(128))
             {
                 if (!int.TryParse(property.Name, out var port) ||
                     port is <= 0 or >= 65536 ||

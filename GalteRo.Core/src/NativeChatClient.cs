@@ -152,7 +152,7 @@ public sealed class NativeChatClient
             if(_state.Token.Length<16||_state.Token.Length>4096||_state.Device.Length is <1 or >128)
                 throw new ChatRequestException(502,Localizer.Translate("Сервис не подтвердил вход в чат."));
             Save(owner);_validated=true;
-            var me2=Parse(await Direct("GET","/api/me",_state.Token,null));Guard(owner);HasBackup=Flag(me2,"has_backup");await Rotate(owner);
+            var profile=Parse(await Direct("GET","/api/me",_state.Token,null));Guard(owner);HasBackup=Flag(profile,"has_backup");await Rotate(owner);
         }
         finally{_auth.Release();}
     }
@@ -287,8 +287,8 @@ public sealed class NativeChatClient
             body=new{plain=payload};
         else
         {
-            var devices2=await JsonAsync($"/api/chats/{id}/devices");Guard(owner);
-            var devices=Rows(devices2, "devices")
+            var deviceList=await JsonAsync($"/api/chats/{id}/devices");Guard(owner);
+            var devices=Rows(deviceList, "devices")
                 .Select(d=>new ChatCrypto.Device(Text(d,"id"),Text(d,"pub"),Number(d,"prekey_id"),Text(d,"prekey_pub")))
                 .ToArray();
             // Sealing to zero devices would produce a message nobody can read, so the send is

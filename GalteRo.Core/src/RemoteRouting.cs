@@ -77,15 +77,15 @@ public static class RemoteRouting
             if (m["files"] is JsonObject files)
                 foreach (var f in Files)
                 {
-                    var urlS = files[f]?["url"]?.GetValue<string>() ?? "";
+                    var url = files[f]?["url"]?.GetValue<string>() ?? "";
                     var want = files[f]?["sha256"]?.GetValue<string>() ?? "";
                     var path = Path.Combine(dir, f);
                     // A file that already matches the new hash is kept and not downloaded again.
                     if (File.Exists(path) && Sha(File.ReadAllBytes(path)) == want)
                         continue;
-                    if (!urlS.StartsWith(FilesPrefix, StringComparison.Ordinal))
+                    if (!url.StartsWith(FilesPrefix, StringComparison.Ordinal))
                         return;
-                    var bytes = await http.GetByteArrayAsync(urlS);
+                    var bytes = await http.GetByteArrayAsync(url);
                     if (bytes.Length < 100 || bytes.Length > 20_000_000 || bytes[0] != (byte)'S'
                         || bytes[1] != (byte)'R' || bytes[2] != (byte)'S' || Sha(bytes) != want)
                         return;
