@@ -124,7 +124,7 @@ public sealed class ChatNotify
         // Only the public half is sent; the private key is discarded when this scope ends.
         using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         var bytes = JsonSerializer.SerializeToUtf8Bytes(new { token, device = new { name = L.T("Windows · уведомления"), public_key = Convert.ToBase64String(key.PublicKey.ExportSubjectPublicKeyInfo()) } });
-        var address = await SiteRoute.PickAsync("https://chat.messenger.example/api/sso");
+        var address = await SiteRoute.PickAsync(Chat + "/api/sso");
         if (!Current(stamp, ct)) return null;
         using var request = new HttpRequestMessage(HttpMethod.Post, address) { Content = new ByteArrayContent(bytes) };
         request.Content.Headers.ContentType = new("application/json");
@@ -174,7 +174,7 @@ public sealed class ChatNotify
                 JsonElement? me = await GetAsync(session, "/me", ct);
                 if (me == null) { await Task.Delay(TimeSpan.FromSeconds(10), ct); continue; }
                 long myId = NativeChatClient.Number(me.Value.GetProperty("user"), "id");
-                var address = await SiteRoute.PickAsync("https://chat.messenger.example/api/ws");
+                var address = await SiteRoute.PickAsync(Chat + "/api/ws");
                 if (!Current(stamp, ct)) break;
                 // The scheme is forced to wss whatever scheme the picked address has, and the
                 // token travels in the query string.

@@ -38,13 +38,12 @@ public sealed class CloudSync
     private static readonly HttpClient Http = MakeHttp();
     private static HttpClient MakeHttp()
     {
-        var h = new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             UseCookies = false,
             AutomaticDecompression = DecompressionMethods.All,
         })
         { Timeout = TimeSpan.FromMinutes(30) };
-        return h;
     }
 
     private Settings _s;
@@ -515,7 +514,7 @@ public sealed class CloudSync
         }
 
         int done = 0, failed = 0;
-        bool Fl(bool b) { if (b) done++; else failed++; return b; }
+        bool Tally(bool b) { if (b) done++; else failed++; return b; }
 
         // Ordinal sort puts every folder before its contents, so a folder handled below is decided
         // before any path inside it is visited.
@@ -540,7 +539,7 @@ public sealed class CloudSync
                 // there and goes to the Recycle Bin here. Without a prior entry it is new and is
                 // created in the cloud.
                 if (last != null) { Trash(Local(p), dir: true); gonePaths.Add(p); done++; }
-                else Fl(Call(HttpMethod.Post, "api/cloud/mkdir", json: new { path = p }, cookie: ck).status == 200);
+                else Tally(Call(HttpMethod.Post, "api/cloud/mkdir", json: new { path = p }, cookie: ck).status == 200);
             }
             else if (r?.Dir == true && l == null)
             {
@@ -548,7 +547,7 @@ public sealed class CloudSync
                 // PC; unknown means new in the cloud.
                 if (last != null)
                 {
-                    if (Fl(Call(HttpMethod.Post, "api/cloud/delete", json: new { path = p }, cookie: ck).status == 200))
+                    if (Tally(Call(HttpMethod.Post, "api/cloud/delete", json: new { path = p }, cookie: ck).status == 200))
                         removedDirs.Add(p);
                 }
                 else { Directory.CreateDirectory(Local(p)); done++; }
@@ -573,23 +572,23 @@ public sealed class CloudSync
                     // matching how Rmtime is stored.
                     var localChanged = l.Size != last.Size || Math.Abs(l.Mtime - last.Lmtime) > 2;
                     var remoteChanged = r.Size != last.Size || (long)r.Mtime != last.Rmtime;
-                    if (localChanged && !remoteChanged) Fl(Upload(p, path, ck));
-                    else if (remoteChanged && !localChanged) Fl(Download(p, path, ck));
-                    else if (localChanged && remoteChanged) Fl(Conflict(p, path, ck));
+                    if (localChanged && !remoteChanged) Tally(Upload(p, path, ck));
+                    else if (remoteChanged && !localChanged) Tally(Download(p, path, ck));
+                    else if (localChanged && remoteChanged) Tally(Conflict(p, path, ck));
                 }
-                else if (l.Size != r.Size) Fl(Conflict(p, path, ck));
+                else if (l.Size != r.Size) Tally(Conflict(p, path, ck));
             }
             else if (l != null)
             {
                 // A file known before and now only local was deleted in the cloud; an unknown one
                 // is new here.
                 if (last != null) { Trash(path, dir: false); done++; }
-                else Fl(Upload(p, path, ck));
+                else Tally(Upload(p, path, ck));
             }
             else if (r != null)
             {
-                if (last != null) Fl(Call(HttpMethod.Post, "api/cloud/delete", json: new { path = p }, cookie: ck).status == 200);
-                else Fl(Download(p, path, ck));
+                if (last != null) Tally(Call(HttpMethod.Post, "api/cloud/delete", json: new { path = p }, cookie: ck).status == 200);
+                else Tally(Download(p, path, ck));
             }
         }
 

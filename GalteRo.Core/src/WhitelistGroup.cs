@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 namespace GalteRo.Core;
 
 // A bundle of public direct servers carried inside a «Везде на связи» link.
-public static partial class WhitelistGroup
+public static class WhitelistGroup
 {
     /// <summary>
     /// Upper bound on bundled links; together with the byte limits below it keeps the resulting
@@ -72,8 +72,8 @@ public static partial class WhitelistGroup
         var outbounds = config["outbounds"]!.AsArray();
         // The first outbound is taken as the tunnel and cloned, because the outbounds array is
         // replaced below.
-        var proxy0 = outbounds[0]!.DeepClone().AsObject();
-        proxy0["tag"] = "dns-fallback";
+        var tunnel = outbounds[0]!.DeepClone().AsObject();
+        tunnel["tag"] = "dns-fallback";
         var rebuilt = new JsonArray();
         var tags = new JsonArray();
         var n = 0;
@@ -85,7 +85,7 @@ public static partial class WhitelistGroup
             rebuilt.Add(o);
         }
         tags.Add("dns-fallback");
-        rebuilt.Add(proxy0);
+        rebuilt.Add(tunnel);
         for (var i = 1; i < outbounds.Count; i++)
         {
             rebuilt.Add(outbounds[i]!.DeepClone());
